@@ -25,15 +25,15 @@ namespace ExtendedPortalSystem
         /// Binds a configuration entry with its configuration manager attributes,
         /// listed in declaration order within its section.
         /// </summary>
-        /// <param name="synced">Whether only admins may change the value.</param>
+        /// <param name="synchronizedSetting">Whether only admins may change the value.</param>
         /// <param name="customDrawer">A drawer for the configuration manager window, or null for the default widget.</param>
-        internal static ConfigEntry<T> Bind<T>(ConfigFile config, string section, string key, T value, string description, bool synced, System.Action<ConfigEntryBase> customDrawer = null)
+        internal static ConfigEntry<T> Bind<T>(ConfigFile config, string section, string key, T value, string description, bool synchronizedSetting = true, System.Action<ConfigEntryBase> customDrawer = null)
         {
-            // IsAdminOnly follows the synced flag, so only admins may change synced entries in the
+            // IsAdminOnly follows synchronizedSetting, so only admins may change synced entries in the
             // manager window.
             ConfigurationManagerAttributes attributes = new ConfigurationManagerAttributes
             {
-                IsAdminOnly = synced,
+                IsAdminOnly = synchronizedSetting,
                 IsAdvanced = false
             };
             SetOrder(attributes, NextOrderFor(section));
