@@ -65,9 +65,9 @@ namespace ExtendedPortalSystem
             };
             ListMode.TryGetDestination(portal, out _destination);
 
-            _nameField.text = _portal.Name;
             // A limit of 0 lets the field take any length.
             _nameField.characterLimit = GeneralSettings.RemoveNameLengthLimit.Value ? 0 : 10;
+            _nameField.text = _portal.Name;
             _defaultTick.isOn = ListMode.IsDefault(_portal);
 
             FillList();

@@ -119,6 +119,9 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
+        // What the configuration manager window lists: every bound entry, in the order bound.
+        public ICollection<ConfigDefinition> Keys => _entries.Select(e => e.Definition).ToList();
+        public ConfigEntryBase this[ConfigDefinition key] => _byDefinition[key];
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {

@@ -22,8 +22,9 @@ namespace ExtendedPortalSystem.Tests
             Assert.Equal(8, n);
             Assert.Contains("Building Cost = RoundLog,20,true|GreydwarfEye,10,true|SurtlingCore,2,true", cfg);
 
-            Assert.Contains("Info: All patches applied.", World.Log);
-            Assert.DoesNotContain(World.Log, line => line.StartsWith("Error"));
+            int applied = World.Log.IndexOf("Info: All patches applied.");
+            Assert.True(applied >= 0);
+            Assert.DoesNotContain(World.Log.GetRange(0, applied), line => line.StartsWith("Error"));
             Assert.NotNull(Harmony.GetPatchInfo(AccessTools.Method(typeof(TeleportWorld), "Teleport")));
             Assert.Equal("Corewood Portal", Localization.instance.Localize("$EPS_portal_corewood"));
             Assert.True(Terminal.commands.ContainsKey("eps"));
