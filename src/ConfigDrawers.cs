@@ -226,7 +226,7 @@ namespace ExtendedPortalSystem
             }
             else if (insertAfter != -1)
             {
-                state.Rows.Insert(insertAfter + 1, new CostRow());
+                state.Rows.Insert(Math.Max(insertAfter + 1, 0), new CostRow());
             }
 
             // Text is committed on Enter or on leaving the row group, so a half-typed value

@@ -104,6 +104,20 @@ namespace ExtendedPortalSystem.Tests
                 cfg.BuildingCost.Value = "Stone,2,false";
                 Draw(cfg.BuildingCost);
                 Assert.Equal(new[] { "Recover", "x", "+" }, GUIStandIn.Labels);
+                // An emptied cost shows a lone "+" that gives it a first row again.
+                GUIStandIn.ClickButton("x", 0);
+                Draw(cfg.BuildingCost);
+                Assert.Equal("", cfg.BuildingCost.Value);
+                GUIStandIn.ClickButton("+", 0);
+                Draw(cfg.BuildingCost);
+                string first = "EPS_cost_" + cfg.BuildingCost.Definition.Section + "_0_";
+                GUIStandIn.Focus(first + "item");
+                GUIStandIn.Type(first + "amount", "4");
+                GUIStandIn.Type(first + "item", "Resin");
+                Draw(cfg.BuildingCost);
+                GUIStandIn.Focus(null);
+                Draw(cfg.BuildingCost);
+                Assert.Equal("Resin,4,true", cfg.BuildingCost.Value);
             }
             finally
             {
