@@ -91,6 +91,7 @@ namespace ExtendedPortalSystem
 
         private void Close()
         {
+            if (_closing) return;
             // Set at once so Tick ignores Escape and Enter during the delay, and one open panel
             // cannot confirm or close twice.
             _closing = true;
@@ -132,6 +133,7 @@ namespace ExtendedPortalSystem
 
         private void Confirm()
         {
+            if (_closing) return;
             // Vector3.zero stands for no default. Unticking clears the setting only when this
             // portal was the default, so another portal's default survives.
             if (_defaultTick.isOn) GeneralSettings.DefaultPortal.Value = _portal.Position;
@@ -146,6 +148,7 @@ namespace ExtendedPortalSystem
 
         private void ShowChosenOnMap()
         {
+            if (_closing) return;
             if (_destination != null) ListMode.ShowOnMap(_destination);
             Close();
         }

@@ -134,6 +134,8 @@ namespace ExtendedPortalSystem
             sprite.name = texture.name;
 
             Cache[file] = sprite;
+            // A destroyed sprite's file may still be listed; it is listed once, as the newest.
+            CacheOrder.Remove(file);
             CacheOrder.Add(file);
             // Eviction destroys both texture and sprite, so a sprite handed out earlier dies once
             // eight other files have been loaded or reused after it; callers must not keep it

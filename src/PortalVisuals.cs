@@ -162,6 +162,7 @@ namespace ExtendedPortalSystem
                 {
                     Log.Warn("[" + prefabName + "] " + prefabName + ".png could not be read as a PNG; " +
                              "the vanilla texture stays.");
+                    UnityEngine.Object.Destroy(texture);
                     return;
                 }
             }
@@ -170,6 +171,7 @@ namespace ExtendedPortalSystem
                 // This also catches the InvalidOperationException that ImageIO throws when
                 // LoadImage cannot be found, so a missing module only skips the texture.
                 Log.Warn("[" + prefabName + "] " + prefabName + ".png could not be read: " + e.Message);
+                UnityEngine.Object.Destroy(texture);
                 return;
             }
 

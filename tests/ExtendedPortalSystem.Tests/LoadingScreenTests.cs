@@ -87,6 +87,14 @@ namespace ExtendedPortalSystem.Tests
             Assert.Equal(before, Looks());
             Assert.Null(Screen.Find("EPS_Background"));
             Assert.Null(Screen.Find("TeleportingProgress/EPS_Destination"));
+
+            // A cached picture destroyed elsewhere is loaded again and outlives seven other pictures.
+            UnityEngine.Object.DestroyImmediate(LoadingBackgrounds.Pick("Meadows"));
+            Sprite again = LoadingBackgrounds.Pick("Meadows");
+            foreach (string mask in new[] { "Ashlands", "BlackForest", "DeepNorth", "Mountain", "Swamp", "Plains", "Mistlands" })
+                LoadingBackgrounds.Pick(mask);
+            Assert.True(again != null);
+            Assert.Same(again, LoadingBackgrounds.Pick("Meadows"));
         }
 
         [Fact]
