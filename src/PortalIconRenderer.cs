@@ -25,18 +25,15 @@ internal static class PortalIconRenderer
     // the effect, its children, its lights or the rune glow by name.
     internal static Texture2D Render(GameObject prefab, Quaternion rotation, ICollection<string> excluded)
     {
-        // Both shots, the render texture and the finished icon are this many pixels square.
-        const int size = 64;
-
         // The copy is made under an inactive holder, so none of its scripts wake up; the rig is where it is rendered.
         GameObject holder = new("EPS_icon_holder");
         holder.SetActive(false);
         GameObject rig = new("EPS_icon_rig");
         rig.transform.position = Origin;
 
-        // Depth 24 for a correct 3D render, 4 samples so edges come out partly covered instead of
-        // stair-stepped. Released in the finally.
-        RenderTexture target = RenderTexture.GetTemporary(size, size, 24, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default, 4);
+        // Both shots, the render texture and the finished icon are IconSize pixels square. Depth 24 for a correct 3D
+        // render, 4 samples so edges come out partly covered instead of stair-stepped. Released in the finally.
+        RenderTexture target = RenderTexture.GetTemporary(PortalVisualSettings.IconSize, PortalVisualSettings.IconSize, 24, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default, 4);
         // Capture changes the active render texture; the caller's is put back in the finally.
         RenderTexture previous = RenderTexture.active;
         Texture2D onBlack = null;
@@ -44,9 +41,9 @@ internal static class PortalIconRenderer
         List<Material> materials = new();
         try
         {
-            TeleportWorld target_ = prefab.GetComponent<TeleportWorld>();
-            string modelName = target_ != null && target_.m_model != null ? target_.m_model.name : null;
-            Color glow = target_ != null ? target_.m_colorTargetfound : Color.clear;
+            TeleportWorld portal = prefab.GetComponent<TeleportWorld>();
+            string modelName = portal != null && portal.m_model != null ? portal.m_model.name : null;
+            Color glow = portal != null ? portal.m_colorTargetfound : Color.clear;
 
             // The copy keeps its model, its effect and its rune glow; everything physical or audible is removed, and
             // it is moved to a layer nothing else in the world uses.
@@ -54,7 +51,7 @@ internal static class PortalIconRenderer
             Strip(model);
             SetUpEffect(model, excluded);
             // "frameglow" or "all" leaves the runes with the material they already have.
-            if (target_ != null && !excluded.Contains("frameglow") && !excluded.Contains("all"))
+            if (portal != null && !excluded.Contains("frameglow") && !excluded.Contains("all"))
             {
                 ApplyGlow(model, modelName, glow, materials);
             }
@@ -77,7 +74,7 @@ internal static class PortalIconRenderer
             {
                 // Each system is visited here anyway, so withChildren is false to avoid simulating
                 // nested systems twice; restart begins them from zero every time.
-                particles.Simulate(2f, false, true, true);
+                particles.Simulate(PortalVisualSettings.IconEffectSeconds, false, true, true);
             }
 
             // What the camera has to fit.
@@ -108,7 +105,7 @@ internal static class PortalIconRenderer
             // orthographicSize is half the visible height. Extents 2 by 1.5 give 2.5, a square 5
             // wide and high with a quarter of margin. The floor of 0.1 keeps a flat or empty box
             // from giving a zero size.
-            camera.orthographicSize = Mathf.Max(0.1f, Mathf.Max(framing.extents.x, framing.extents.y) * 1.25f);
+            camera.orthographicSize = Mathf.Max(0.1f, Mathf.Max(framing.extents.x, framing.extents.y) * PortalVisualSettings.IconPadding);
             camera.nearClipPlane = 0.1f;
             camera.farClipPlane = 60f;
             camera.cullingMask = 1 << layer;
@@ -223,12 +220,12 @@ internal static class PortalIconRenderer
             for (int i = 0; i < materials.Length; i++)
             {
                 if (materials[i] == null) continue;
-                foreach (string emission_property in EmissionProperties)
+                foreach (string emissionProperty in EmissionProperties)
                 {
-                    if (!materials[i].HasProperty(emission_property)) continue;
+                    if (!materials[i].HasProperty(emissionProperty)) continue;
                     Material duplicate = new(materials[i]);
                     duplicate.EnableKeyword("_EMISSION");
-                    duplicate.SetColor(emission_property, glow);
+                    duplicate.SetColor(emissionProperty, glow);
                     created.Add(duplicate);
                     materials[i] = duplicate;
                     changed = true;
@@ -254,16 +251,16 @@ internal static class PortalIconRenderer
     {
         // Stays false until a renderer is met; the first one replaces the default box instead of
         // growing it.
-        bool first = false;
+        bool found = false;
         // Centred one unit above the model, 3 by 2 by 1.
         Bounds bounds = new(model.transform.position + Vector3.up, new Vector3(3f, 2f, 1f));
         foreach (MeshRenderer renderer in model.GetComponentsInChildren<MeshRenderer>(false))
         {
             if (!renderer.enabled) continue;
-            if (!first)
+            if (!found)
             {
                 bounds = renderer.bounds;
-                first = true;
+                found = true;
             }
             else
             {
@@ -316,12 +313,12 @@ internal static class PortalIconRenderer
         // Both shots come from the same render texture, so the arrays have the same length.
         for (int i = 0; i < dark.Length; i++)
         {
-            float dk_r = dark[i].r / 255f, dk_g = dark[i].g / 255f, dk_b = dark[i].b / 255f;
-            float lt_r = light[i].r / 255f, lt_g = light[i].g / 255f, lt_b = light[i].b / 255f;
+            float darkR = dark[i].r / 255f, darkG = dark[i].g / 255f, darkB = dark[i].b / 255f;
+            float lightR = light[i].r / 255f, lightG = light[i].g / 255f, lightB = light[i].b / 255f;
             // Black 0.2 and white 0.6 in every channel differ by 0.4, so coverage is 0.6 and the
             // colour 0.2 / 0.6 = 0.33. Identical shots mean full cover; black 0 and white 1 mean
             // none.
-            float coverage = Mathf.Clamp01(1f - ((lt_r - dk_r) + (lt_g - dk_g) + (lt_b - dk_b)) / 3f);
+            float coverage = Mathf.Clamp01(1f - ((lightR - darkR) + (lightG - darkG) + (lightB - darkB)) / 3f);
             // Below about 1/255 the alpha rounds to zero anyway, and dividing by so small a
             // coverage would blow the colour up.
             if (coverage < 0.004f)
@@ -330,14 +327,14 @@ internal static class PortalIconRenderer
                 continue;
             }
             matted[i] = new Color32(
-                (byte)Mathf.RoundToInt(Mathf.Clamp01(dk_r / coverage) * 255f),
-                (byte)Mathf.RoundToInt(Mathf.Clamp01(dk_g / coverage) * 255f),
-                (byte)Mathf.RoundToInt(Mathf.Clamp01(dk_b / coverage) * 255f),
+                (byte)Mathf.RoundToInt(Mathf.Clamp01(darkR / coverage) * 255f),
+                (byte)Mathf.RoundToInt(Mathf.Clamp01(darkG / coverage) * 255f),
+                (byte)Mathf.RoundToInt(Mathf.Clamp01(darkB / coverage) * 255f),
                 (byte)Mathf.RoundToInt(coverage * 255f));
         }
-        Texture2D background = new(onBlack.width, onBlack.height, TextureFormat.RGBA32, false);
-        background.SetPixels32(matted);
-        background.Apply();
-        return background;
+        Texture2D icon = new(onBlack.width, onBlack.height, TextureFormat.RGBA32, false);
+        icon.SetPixels32(matted);
+        icon.Apply();
+        return icon;
     }
 }

@@ -82,8 +82,8 @@ internal static class PortalIcons
 
     private static Piece GetPiece(string prefabName)
     {
-        GameObject target = PortalManager.FindPrefab(prefabName);
-        return target != null ? target.GetComponent<Piece>() : null;
+        GameObject prefab = PortalManager.FindPrefab(prefabName);
+        return prefab != null ? prefab.GetComponent<Piece>() : null;
     }
 
     private static Sprite ToSprite(Texture2D texture)
