@@ -165,15 +165,15 @@ namespace ExtendedPortalSystem
             int side = Mathf.Min(texture.width, texture.height);
             // Crops the centred square: for 1920×1080, side is 1080, scale (0.5625, 1) and offset
             // (0.21875, 0).
-            Vector2 sample = new Vector2((float)side / texture.width, (float)side / texture.height);
-            Vector2 origin = new Vector2((1f - sample.x) / 2f, (1f - sample.y) / 2f);
+            Vector2 scale = new Vector2((float)side / texture.width, (float)side / texture.height);
+            Vector2 offset = new Vector2((1f - scale.x) / 2f, (1f - scale.y) / 2f);
             RenderTexture target = RenderTexture.GetTemporary(size, size, 0, RenderTextureFormat.ARGB32);
             // The active render texture is put back and the temporary one released in finally,
             // even if reading fails.
             RenderTexture restore = RenderTexture.active;
             try
             {
-                Graphics.Blit(texture, target, sample, origin);
+                Graphics.Blit(texture, target, scale, offset);
                 RenderTexture.active = target;
                 Texture2D round = new Texture2D(size, size, TextureFormat.RGBA32, false);
                 round.ReadPixels(new Rect(0, 0, size, size), 0, 0);

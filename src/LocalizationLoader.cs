@@ -32,7 +32,7 @@ namespace ExtendedPortalSystem
                 new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
             int embedded = 0;
             // Counts files loaded from the plugin directory, for the log line below.
-            int findDll = 0;
+            int overrides = 0;
 
             Assembly assembly = typeof(LocalizationLoader).Assembly;
             foreach (string name in assembly.GetManifestResourceNames())
@@ -81,7 +81,7 @@ namespace ExtendedPortalSystem
                     try
                     {
                         Merge(languages, language, FlatJson.Parse(File.ReadAllText(file, Encoding.UTF8)));
-                        findDll++;
+                        overrides++;
                         Log.Debug("Localization '" + language + "' overridden by " + file);
                     }
                     catch (Exception e)
@@ -99,7 +99,7 @@ namespace ExtendedPortalSystem
             }
 
             Log.Debug(string.Format("Localization: {0} built-in file(s), {1} file(s) next to the DLL, {2} language(s).",
-                embedded, findDll, languages.Count));
+                embedded, overrides, languages.Count));
 
             if (languages.Count == 0)
             {

@@ -177,7 +177,7 @@ namespace ExtendedPortalSystem
                 return;
             }
 
-            Color sky = Color.white;
+            Color tint = Color.white;
             bool recoloured = false;
 
             if (recolour)
@@ -199,7 +199,7 @@ namespace ExtendedPortalSystem
                     }
                     // A colour that fails to parse leaves the swirl uncoloured, and only the fade
                     // may still apply.
-                    recoloured = ColorUtility.TryParseHtmlString(hex, out sky);
+                    recoloured = ColorUtility.TryParseHtmlString(hex, out tint);
                 }
             }
 
@@ -241,7 +241,7 @@ namespace ExtendedPortalSystem
                     Sprite copy = null;
                     if (!IsGrey(original.Sprite))
                     {
-                        copy = ColouredCopy(original.Sprite, sky);
+                        copy = ColouredCopy(original.Sprite, tint);
                     }
 
                     // No copy means a grey picture or one that can't be read, so the whole layer
@@ -252,7 +252,7 @@ namespace ExtendedPortalSystem
                     }
                     else
                     {
-                        Color bright = BrightOf(sky);
+                        Color bright = BrightOf(tint);
                         colour = new Color(colour.r * bright.r, colour.g * bright.g, colour.b * bright.b, colour.a);
                     }
                 }
@@ -325,10 +325,10 @@ namespace ExtendedPortalSystem
                 return;
             }
 
-            string mask = LoadingBackgrounds.MaskOf(WorldGenerator.instance.GetBiome(_origin));
-            string destination = LoadingBackgrounds.MaskOf(WorldGenerator.instance.GetBiome(_destination));
+            string originMask = LoadingBackgrounds.MaskOf(WorldGenerator.instance.GetBiome(_origin));
+            string destinationMask = LoadingBackgrounds.MaskOf(WorldGenerator.instance.GetBiome(_destination));
 
-            Sprite backgroundSprite = LoadingBackgrounds.Pick(mask);
+            Sprite backgroundSprite = LoadingBackgrounds.Pick(originMask);
             if (backgroundSprite == null)
             {
                 return;
@@ -346,8 +346,8 @@ namespace ExtendedPortalSystem
                 rect.SetSiblingIndex(backgroundQuad.GetSiblingIndex() + 1);
             }
 
-            Image picture = _backgroundObject.GetComponent<Image>();
-            picture.sprite = backgroundSprite;
+            Image image = _backgroundObject.GetComponent<Image>();
+            image.sprite = backgroundSprite;
 
             // The picture keeps its own proportions on every screen.
             AspectRatioFitter fitter = _backgroundObject.GetComponent<AspectRatioFitter>();
@@ -362,12 +362,12 @@ namespace ExtendedPortalSystem
             _backgroundApplied = true;
 
             // Same biome at both ends: only the background is shown, without the circle.
-            if (mask == destination)
+            if (originMask == destinationMask)
             {
                 return;
             }
 
-            ApplyDestinationPicture(destination);
+            ApplyDestinationPicture(destinationMask);
         }
 
         static void ApplyDestinationPicture(string mask)
@@ -524,7 +524,7 @@ namespace ExtendedPortalSystem
             {
                 RenderTexture foldedDown = RenderTexture.GetTemporary(16, 16, 0, RenderTextureFormat.ARGB32);
                 RenderTexture previous = RenderTexture.active;
-                Texture2D glance = null;
+                Texture2D reading = null;
 
                 try
                 {
@@ -535,35 +535,35 @@ namespace ExtendedPortalSystem
                     // ReadPixels reads from the active render texture. The previous one is put
                     // back in the finally block.
                     RenderTexture.active = foldedDown;
-                    glance = new Texture2D(16, 16, TextureFormat.RGBA32, false);
-                    glance.ReadPixels(new Rect(0f, 0f, 16f, 16f), 0, 0);
+                    reading = new Texture2D(16, 16, TextureFormat.RGBA32, false);
+                    reading.ReadPixels(new Rect(0f, 0f, 16f, 16f), 0, 0);
 
-                    float dressed = 0f;
+                    float totalWeight = 0f;
                     float chroma = 0f;
-                    Color32[] glimpse = glance.GetPixels32();
-                    for (int n = 0; n < glimpse.Length; n++)
+                    Color32[] pixels = reading.GetPixels32();
+                    for (int n = 0; n < pixels.Length; n++)
                     {
-                        Color32 pixel = glimpse[n];
+                        Color32 pixel = pixels[n];
                         float hue, saturation, value;
                         Color.RGBToHSV(pixel, out hue, out saturation, out value);
 
                         // Transparent pixels are not part of the picture.
                         float weight = value * (pixel.a / 255f);
-                        dressed += weight;
+                        totalWeight += weight;
                         chroma += weight * saturation;
                     }
 
                     // Nothing bright or opaque counts as grey. So does a sprite that can't be
                     // read, and that result is cached as well.
-                    grey = dressed <= 0.0001f || chroma / dressed < GreySaturation;
+                    grey = totalWeight <= 0.0001f || chroma / totalWeight < GreySaturation;
                 }
                 finally
                 {
                     RenderTexture.active = previous;
                     RenderTexture.ReleaseTemporary(foldedDown);
-                    if (glance != null)
+                    if (reading != null)
                     {
-                        UnityEngine.Object.Destroy(glance);
+                        UnityEngine.Object.Destroy(reading);
                     }
                 }
             }
@@ -586,10 +586,9 @@ namespace ExtendedPortalSystem
             const int PixelStride = 5;
             const float GlowThreshold = 0.02f;
 
-            int identity = source.GetInstanceID();
             // Keyed by instance ID and the RGB of the tint only, so tints that differ only in
             // alpha share one copy.
-            string key = identity.ToString() + ":" + ColorUtility.ToHtmlStringRGB(tint);
+            string key = source.GetInstanceID().ToString() + ":" + ColorUtility.ToHtmlStringRGB(tint);
 
             Sprite kept;
             // A cached copy that Unity has since destroyed is built again.
@@ -610,7 +609,7 @@ namespace ExtendedPortalSystem
 
             // Saturation is scaled by 0.5 to 1 depending on the tint. A tint saturation of 0.6
             // gives 0.8, so a pixel at 0.5 becomes 0.4.
-            float target = 0.5f + 0.5f * saturation;
+            float saturationScale = 0.5f + 0.5f * saturation;
             float spread = Mathf.Clamp01(PortalVisualSettings.LoadingScreenHueSpread);
 
             // Half size with at least one pixel per side. A 1-pixel-wide sprite stays 1 wide.
@@ -652,7 +651,7 @@ namespace ExtendedPortalSystem
 
                 // Averaging angles copes with hue wrapping: hues 0.95 and 0.05 average to 0, not
                 // 0.5. An all-grey sample gives Atan2(0, 0), so the main hue is 0.
-                float layoutHue = Mathf.Repeat(Mathf.Atan2(vectorY, vectorX) / (2f * Mathf.PI), 1f);
+                float mainHue = Mathf.Repeat(Mathf.Atan2(vectorY, vectorX) / (2f * Mathf.PI), 1f);
 
                 for (int n = 0; n < pixels.Length; n++)
                 {
@@ -669,10 +668,10 @@ namespace ExtendedPortalSystem
                     // The signed wrapped hue distance lies in [-0.5, 0.5). Pixel hue 0.9 against a
                     // main hue of 0.1 gives -0.2. With a tint hue of 0.6 and a spread of 0.5, that
                     // pixel gets hue 0.5.
-                    float distance = Mathf.Repeat(pixelHue - layoutHue + 0.5f, 1f) - 0.5f;
+                    float distance = Mathf.Repeat(pixelHue - mainHue + 0.5f, 1f) - 0.5f;
                     Color shade = Color.HSVToRGB(
                         Mathf.Repeat(hue + distance * spread, 1f),
-                        Mathf.Clamp01(pixelSaturation * target),
+                        Mathf.Clamp01(pixelSaturation * saturationScale),
                         pixelValue);
 
                     pixels[n] = new Color32(
@@ -688,9 +687,9 @@ namespace ExtendedPortalSystem
                 reading.name = source.name + "_eps";
 
                 // The same pivot relative to the same picture.
-                var atlas = new Vector2(source.pivot.x / source.rect.width, source.pivot.y / source.rect.height);
+                var pivot = new Vector2(source.pivot.x / source.rect.width, source.pivot.y / source.rect.height);
                 // Halving pixels per unit keeps the drawn size equal to the original's.
-                Sprite copy = Sprite.Create(reading, new Rect(0f, 0f, foldedWidth, foldedHeight), atlas, source.pixelsPerUnit / 2f);
+                Sprite copy = Sprite.Create(reading, new Rect(0f, 0f, foldedWidth, foldedHeight), pivot, source.pixelsPerUnit / 2f);
                 copy.name = source.name + "_eps";
 
                 Coloured[key] = copy;
