@@ -68,13 +68,13 @@ namespace ExtendedPortalSystem
 
             // The same bytes give the same digest, so there is no reload. An unreadable file
             // leaves _lastDigest as it was.
-            string now = DigestOfFile();
-            if (now == null || now == _lastDigest)
+            string digest = DigestOfFile();
+            if (digest == null || digest == _lastDigest)
             {
                 return;
             }
 
-            _lastDigest = now;
+            _lastDigest = digest;
             Log.Debug("The config file was edited; reloading it.");
             _config.Reload();
         }

@@ -305,7 +305,7 @@ namespace ExtendedPortalSystem
 
             AddBottomButton("$menu_ok", Margin, Confirm);
             // Cancel sits left of OK: the 22 px margin, OK's 120 px width and a 20 px gap.
-            AddBottomButton("$menu_cancel", 22f + 120f + 20f, Close);
+            AddBottomButton("$menu_cancel", Margin + 120f + 20f, Close);
 
             // Built hidden; Show opens it.
             _window.SetActive(false);

@@ -138,10 +138,10 @@ namespace ExtendedPortalSystem
             }
         }
 
-        private static ConfigEntry<T> Bind<T>(string sect, string key, T valIn, string descr,
+        private static ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description,
             Action<ConfigEntryBase> customDrawer = null)
         {
-            return ConfigBinding.Bind(_config, sect, key, valIn, descr, true, customDrawer);
+            return ConfigBinding.Bind(_config, section, key, defaultValue, description, true, customDrawer);
         }
 
         /// <summary>

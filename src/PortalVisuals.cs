@@ -357,9 +357,9 @@ namespace ExtendedPortalSystem
 
             // --- Materials ---
             HashSet<Material> processed = new HashSet<Material>();
-            foreach (ParticleSystemRenderer particleSystem in effect.GetComponentsInChildren<ParticleSystemRenderer>(true))
+            foreach (ParticleSystemRenderer particleRenderer in effect.GetComponentsInChildren<ParticleSystemRenderer>(true))
             {
-                if (!TryColourFor(particleSystem.name, out Color tint))
+                if (!TryColourFor(particleRenderer.name, out Color tint))
                 {
                     continue;
                 }
@@ -369,18 +369,18 @@ namespace ExtendedPortalSystem
                 Color.RGBToHSV(tint, out float tintHue, out _, out _);
                 float hueDelta = tintHue - OriginalEffectHue;
 
-                Material[] materials = particleSystem.sharedMaterials;
+                Material[] materials = particleRenderer.sharedMaterials;
                 for (int i = 0; i < materials.Length; i++)
                 {
                     materials[i] = RecolourMaterial(materials[i], tint, hueDelta, processed, prefab.name);
                 }
                 // The getter returned a copy; assigning it back is what applies the new materials.
-                particleSystem.sharedMaterials = materials;
+                particleRenderer.sharedMaterials = materials;
 
-                Material trail = particleSystem.trailMaterial;
+                Material trail = particleRenderer.trailMaterial;
                 if (trail != null)
                 {
-                    particleSystem.trailMaterial = RecolourMaterial(trail, tint, hueDelta, processed, prefab.name);
+                    particleRenderer.trailMaterial = RecolourMaterial(trail, tint, hueDelta, processed, prefab.name);
                 }
             }
 
@@ -442,9 +442,9 @@ namespace ExtendedPortalSystem
                 foreach (string texturePropertyName in material.GetTexturePropertyNames())
                 {
                     // Only a Texture2D is shifted; other texture types are left in place.
-                    if (material.GetTexture(texturePropertyName) is Texture2D shiftedTexture)
+                    if (material.GetTexture(texturePropertyName) is Texture2D sourceTexture)
                     {
-                        material.SetTexture(texturePropertyName, GetShiftedTexture(shiftedTexture, hueDelta));
+                        material.SetTexture(texturePropertyName, GetShiftedTexture(sourceTexture, hueDelta));
                     }
                 }
             }
